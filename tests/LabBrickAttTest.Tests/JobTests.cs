@@ -47,10 +47,18 @@ namespace LabBrickAttTest.Tests
         private static string Fresh(int n)
         {
             var ip = "127.0.0." + n;
-            File.Delete(Path.Combine(AppContext.BaseDirectory, $"LDA-{ip}.txt"));
-            File.Delete(Path.Combine(AppContext.BaseDirectory, $"LDA-{ip}-saved.txt"));
+            File.Delete(StateFile(ip));
+            File.Delete(StateFile(ip, "-saved"));
             return ip;
         }
+
+        /// <summary>The stand-in's file of a device's live (or, with -saved, saved) state.</summary>
+        private static string StateFile(string ip, string suffix = "") =>
+            Path.Combine(AppContext.BaseDirectory, $"LDA-{ip}{suffix}.txt");
+
+        /// <summary>The -r output of a device, split so that element n is channel n's block.</summary>
+        private static string[] ReadChannels(string ip) =>
+            Run(["-d", ip, "-r", "-b"]).Split("Parameters for device");
 
         [Fact]
         public void BadSwitchesPrintTheHelpAndEnd()
@@ -124,7 +132,7 @@ namespace LabBrickAttTest.Tests
             }
             Assert.DoesNotContain("Error", output);
 
-            File.WriteAllText(Path.Combine(AppContext.BaseDirectory, $"LDA-{ip}.txt"), "channels 1\n");
+            File.WriteAllText(StateFile(ip), "channels 1\n");
             var single = Run(["-d", ip, "-r", "-b"]);
             Assert.Contains("Single Channel Device", single);
             Assert.DoesNotContain("Parameters for device", single);
@@ -137,7 +145,7 @@ namespace LabBrickAttTest.Tests
             var ip = Fresh(5);
             Run(["-d", ip, "-a", "1.5", "-b"]);
             Assert.Contains("Setting the attenuation for channel 3 to 12.50 db", Run(["-d", ip, "-c", "3", "-a", "12.5", "-b"]));
-            var channels = Run(["-d", ip, "-r", "-b"]).Split("Parameters for device");
+            var channels = ReadChannels(ip);
             Assert.Contains("Attenuation = 1.50 db", channels[1]);
             Assert.Contains("Attenuation = 0.00 db", channels[2]);
             Assert.Contains("Attenuation = 12.50 db", channels[3]);
@@ -154,12 +162,12 @@ namespace LabBrickAttTest.Tests
             var set = Run(["-d", ip, "-c", "2", "-f", "2450.5", "-b"]);
             Assert.DoesNotContain("too", set);
             Assert.Contains("channel 2 to 2450.50 Mhz", set);
-            var channels = Run(["-d", ip, "-r", "-b"]).Split("Parameters for device");
+            var channels = ReadChannels(ip);
             Assert.Contains("Working Frequency = 6000.00 Mhz", channels[1]);
             Assert.Contains("Working Frequency = 2450.50 Mhz", channels[2]);
 
             Assert.Contains("of 50.00 Mhz too low", Run(["-d", ip, "-f", "50", "-b"]));
-            Assert.Contains("Working Frequency = 100.00 Mhz", Run(["-d", ip, "-r", "-b"]).Split("Parameters for device")[1]);
+            Assert.Contains("Working Frequency = 100.00 Mhz", ReadChannels(ip)[1]);
         }
 
         [Fact]
@@ -167,7 +175,7 @@ namespace LabBrickAttTest.Tests
         {
             var ip = Fresh(7);
             Run(["-d", ip, "-s", "3", "-e", "40", "-i", "1", "1.5", "-i", "2", "2", "-t", "1", "50", "-t", "2", "60", "-w", "7", "-h", "8", "-b"]);
-            var channels = Run(["-d", ip, "-r", "-b"]).Split("Parameters for device");
+            var channels = ReadChannels(ip);
             Assert.Contains("Ramp Start Level = 3.00 db", channels[1]);
             Assert.Contains("Ramp End Level = 40.00 db", channels[1]);
             Assert.Contains("First Phase Ramp Attenuation Step Size = 1.50 db", channels[1]);
@@ -188,7 +196,7 @@ namespace LabBrickAttTest.Tests
             var ip = Fresh(device);
             Run(["-d", ip, "-g", "1", "-b"]);
             Run(["-d", ip, "-g", mode, "-b"]);
-            var state = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, $"LDA-{ip}.txt"));
+            var state = File.ReadAllText(StateFile(ip));
             Assert.Contains($"\nrampup.1 {up}\n", state);
             Assert.Contains($"\nrampcontinuous.1 {continuous}\n", state);
             Assert.Contains($"\nrampbidirectional.1 {bidirectional}\n", state);
@@ -201,8 +209,8 @@ namespace LabBrickAttTest.Tests
             var ip = Fresh(11);
             Run(["-d", ip, "-a", "20", "-y", "-b"]);
             Run(["-d", ip, "-a", "30", "-b"]);
-            File.Delete(Path.Combine(AppContext.BaseDirectory, $"LDA-{ip}.txt"));
-            Assert.Contains("Attenuation = 20.00 db", Run(["-d", ip, "-r", "-b"]).Split("Parameters for device")[1]);
+            File.Delete(StateFile(ip));
+            Assert.Contains("Attenuation = 20.00 db", ReadChannels(ip)[1]);
         }
 
         [Fact]
