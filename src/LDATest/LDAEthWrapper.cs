@@ -203,10 +203,8 @@ namespace LDATest
 
         public int GetSerialNumber(string deviceip) {
             int serialnum;
-			// The status code from the native call is discarded. On failure, serialnum holds
-			// whatever the out marshaling leaves there, and the caller can't tell that from a real
-			// serial number.
-			fnLDA_GetSerialNumber(deviceip, out serialnum);
+			// When the native call fails, -1 is returned, which no real serial number is.
+			if (fnLDA_GetSerialNumber(deviceip, out serialnum) != 0) return -1;
             return serialnum;
         }
 
@@ -232,9 +230,9 @@ namespace LDATest
 
 		public int GetAttenuation(string deviceip) {
             int attenuation;
-            // As with GetSerialNumber, the native status is dropped. The result is in the same
+            // As with GetSerialNumber, a failed native call returns -1. The result is in the same
             // step units that SetAttenuation takes, not in dB.
-            fnLDA_GetAttenuation(deviceip, out attenuation);
+            if (fnLDA_GetAttenuation(deviceip, out attenuation) != 0) return -1;
             return attenuation;
         }
 

@@ -253,6 +253,7 @@ namespace LabBrickAttTest.Tests
 
             Assert.Equal(0, lda.CloseDevice(ip));
             Assert.Equal(1, lda.SetAttenuation(ip, 100));
+            Assert.Equal(-1, lda.GetAttenuation(ip));
         }
     }
 }
