@@ -6,23 +6,23 @@ namespace LabBrickAttTest
 	static class LDAUSBCsharpExample
 	{
 		private const string THIS_FILE_DATE = "10-15-2026";
-		const int	CL_SWP_DIRECTION		=	(int)0x4;			// Sweep direction bit
-		const int	CL_SWP_CONTINUOUS		=	(int)0x2;			// Sweep mode bit
-		const int	CL_SWP_ONCE				=	(int)0x1;			// Sweep mode bit
-		const int	CL_SWP_BIDIRECTIONALLY	=	(int)(0x10);		// Bidirectional sweep mode bit
+		const int	CL_SWP_DIRECTION		=	0x4;			// Sweep direction bit
+		const int	CL_SWP_CONTINUOUS		=	0x2;			// Sweep mode bit
+		const int	CL_SWP_ONCE				=	0x1;			// Sweep mode bit
+		const int	CL_SWP_BIDIRECTIONALLY	=	0x10;		// Bidirectional sweep mode bit
 
-		const int	PROFILE_ONCE			=	(int)0x1;			// Profile Mode setting for once
-		const int	PROFILE_REPEAT			=	(int)0x2;			// Profile Mode setting for repeat
-		const int	PROFILE_OFF				=	(int)(0x0);			// Profile Mode setting to disable
+		const int	PROFILE_ONCE			=	0x1;			// Profile Mode setting for once
+		const int	PROFILE_REPEAT			=	0x2;			// Profile Mode setting for repeat
+		const int	PROFILE_OFF				=	0x0;			// Profile Mode setting to disable
 
-		private const int DEFAULT_FEATURE	=	(int)(0x0000);      // Legendary featureless device
-		private const int HAS_BIDIR_RAMPS	=	(int)(0x0001);		// New devices support bidirectional ramps
-		private const int HAS_PROFILES		=	(int)(0x0002);		// New devices support fancy profiles
-		private const int HAS_HIRES			=	(int)(0x0004);		// New devices support high resolution 0.05 DB steps
-		private const int HAS_4CHANNELS		=	(int)(0x0008);		// If set, this device has 4 output ports
-		private const int HAS_8CHANNELS		=	(int)(0x0010);		// If set, this device has 8 output ports
-		private const int HAS_LONG_PROFILE	=	(int)(0x0020);		// If set, the device is able to do a 4096 length profile
-		private const int HAS_MCHANNELS		=	(int)(0x0040);		// If set, the device is able to do multiple channels per unit
+		private const int DEFAULT_FEATURE	=	0x0000;      // Legendary featureless device
+		private const int HAS_BIDIR_RAMPS	=	0x0001;		// New devices support bidirectional ramps
+		private const int HAS_PROFILES		=	0x0002;		// New devices support fancy profiles
+		private const int HAS_HIRES			=	0x0004;		// New devices support high resolution 0.05 DB steps
+		private const int HAS_4CHANNELS		=	0x0008;		// If set, this device has 4 output ports
+		private const int HAS_8CHANNELS		=	0x0010;		// If set, this device has 8 output ports
+		private const int HAS_LONG_PROFILE	=	0x0020;		// If set, the device is able to do a 4096 length profile
+		private const int HAS_MCHANNELS		=	0x0040;		// If set, the device is able to do multiple channels per unit
 
 		private const int	MAXDEVICES			= (64);
 		private const int	STATUS_OK			= (0);
@@ -39,14 +39,14 @@ namespace LabBrickAttTest
 		private static byte[] MyDeviceName																		=	new byte[MAX_MODELNAME];
 		private	static int	IdleTime																			=	1;
 		private	static int	HoldTime																			=	1;
-		private	static float AStart																				=	(float)0.0;
-		private	static float AStop																				=	(float)63.0;
+		private	static float AStart																				=	0.0f;
+		private	static float AStop																				=	63.0f;
 		private	static int	Dwell																				=	1000;
 		private	static int	Dwell2																				=	1000;
-		private	static float AStep																				=	(float)0.5;
-		private	static float AStep2																				=	(float)0.5;
-		private	static float WorkingFrequency																	=	(float)0.0;
-		private	static float Attenuation																		=	(float)0.0;
+		private	static float AStep																				=	0.5f;
+		private	static float AStep2																				=	0.5f;
+		private	static float WorkingFrequency																	=	0.0f;
+		private	static float Attenuation																		=	0.0f;
 		/// <summary>
 		/// Scaled values are in device units of 0.05 dB, so 31.5 dB is 630.
 		/// </summary>
