@@ -227,9 +227,7 @@ namespace LabBrickAttTest
 			if (status != STATUS_OK)
 			{
 				Console.WriteLine("*** Error: LDA API returned status = {0:X}, {1} ***", status, fnLDA_perror(status));
-				return;
 			}
-			return;
 		}
 
 		/// <summary>
