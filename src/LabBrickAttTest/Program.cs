@@ -1060,11 +1060,11 @@ namespace LabBrickAttTest
 				// time taken by the calls.
 				for (i = 0; i < 400; i++)
 				{
-					int nObj = 0;
+					int channelCount = 0;
 					status = LDATest.LDAEthWrapper.fnLDA_GetMaxChannels(deviceip, out respdata);
 					if (status == STATUS_OK)
 					{
-						nObj = respdata;
+						channelCount = respdata;
 					}
 					else
 					{
@@ -1072,10 +1072,10 @@ namespace LabBrickAttTest
 					}
 					// A failed or out-of-range channel count falls back to 1. At least one channel
 					// is always read, and the loop never exceeds MAXDEVICES, 64.
-					if (nObj <= 0 || nObj > MAXDEVICES) { nObj = 1; }
-					for (chan = 1; chan <= nObj; chan++)
+					if (channelCount <= 0 || channelCount > MAXDEVICES) { channelCount = 1; }
+					for (chan = 1; chan <= channelCount; chan++)
 					{
-						if (nObj > 1)
+						if (channelCount > 1)
 						{
 							status = LDATest.LDAEthWrapper.fnLDA_SetChannel(deviceip, chan);
 							CheckAPISet(status);
